@@ -163,11 +163,10 @@ namespace LicenseValidator.Tests
         public void OnlineProductWithAWrongCodeAsksToRunShowDirector()
         {
             UnlockingCodeProtection protection = NewProtection();
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(PyroKeyName);
-            key.SetValue("PROD", "4");
-            key.SetValue("SERIAL", "SN-1");
-            key.SetValue("UC", "WRONG");
-            key.Close();
+            protection.checked_keyLocation = PyroKeyName;
+            protection.StoreProdId(4);
+            protection.StoreSerialNumber("SN-1");
+            protection.StoreUnlockingCode("WRONG");
 
             List<string> shown = new List<string>();
             Assert.Equal(0, CheckLicence(protection, DialogResult.OK, shown));
